@@ -1,10 +1,8 @@
 using System;
 using System.Windows.Forms;
-using CommonUtils;    
 using System.Management;
 using System.Runtime;
 using System.ServiceProcess;
-using SevenZipExtractor;
 using System.Security.Principal;
 using System.Security.AccessControl;
 using System.IO.Compression;

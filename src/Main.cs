@@ -216,7 +216,7 @@ namespace Startnet
                             {
                                 bool cpuHightPerformance = IsCpuHighPerformance && Utils.CpuHightPerformance();
                                 ShowLogInfo(Color.Black, 0, String.Format("Cpu Hight Performance:{0}|{1}", IsCpuHighPerformance, cpuHightPerformance));
-                                bool applyResult = ApplyImageFromSelectedStorageDevice(true);
+                                ApplyImageFromSelectedStorageDevice(true);
                             }
                         }
                     }

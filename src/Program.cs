@@ -12,7 +12,7 @@ namespace Startnet
 {
     static class Program
     {
-        public static readonly List<string> SYSLANG = new List<string> { "zh-CN", "en-US", "ru-RU", "de-DE", "ja-JP", "ko-KO" }; // 支持的UI语言，不在列表中则使用简体中文
+        public static readonly List<string> SYSLANG = new List<string> { "zh-CN", "en-US", "ru-RU", "de-DE", "ja-JP", "ko-KR" }; // 支持的UI语言，不在列表中则使用简体中文
 
         /// <summary>
         /// 应用程序的主入口点

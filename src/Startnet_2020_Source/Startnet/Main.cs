@@ -9,10 +9,8 @@ using System.Resources;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using static Startnet.OsIni;
 using static RentaTo.FileNet;
 using static Utils;
-using static Volume;
 
 namespace Startnet
 {
