@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -69,18 +70,29 @@ namespace Startnet.Tests
             return (T)ui.Invoke(f);
         }
 
-        /// <summary>A shown Main in the given language, its ini at a fresh path of the temporary folder.</summary>
+        /// <summary>A shown Main in the given language with its texts set, its ini at a fresh path of the temporary folder; Main_Load's worker is left to the tests.</summary>
         public static Main NewMain(string lang = "en-US", string ini = "")
         {
             string iniFile = Path.Combine(Temp, Path.GetRandomFileName() + ".ini");
             File.WriteAllText(iniFile, ini);
             Main.USER_INTERFACE_FILE_PATH = iniFile;
             File.WriteAllText(Calls, "");
+            foreach (FieldInfo field in typeof(Main).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                bool plain = field.FieldType == typeof(string) || field.FieldType.IsValueType;
+                if (plain && !field.IsLiteral && !field.IsInitOnly && !new[] { "CURRENTDIR", "DISMCOMMAND", "USER_INTERFACE_FILE_PATH" }.Contains(field.Name))
+                {
+                    field.SetValue(null, field.FieldType == typeof(string) ? string.Empty : Activator.CreateInstance(field.FieldType));
+                }
+            }
+            Set(null, "BIOS_VENDOR", "other");
+            Main.DISMCOMMAND = "dism.exe";
             return Ui(() =>
             {
                 var main = new Main(lang);
                 main.Load -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), main, "Main_Load");
                 main.Show();
+                Call(main, "InitGUI");
                 return main;
             });
         }
@@ -103,9 +115,37 @@ namespace Startnet.Tests
         /// <summary>Runs a job on a worker thread, as the program does, and waits for it.</summary>
         public static void Job(Action job, int seconds = 60)
         {
-            var worker = new Thread(() => job());
+            Exception error = null;
+            var worker = new Thread(() =>
+            {
+                try
+                {
+                    job();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            });
             worker.Start();
             Assert.True(worker.Join(seconds * 1000), "the job did not end");
+            Assert.Null(error);
+        }
+
+        public static void WaitFor(Func<bool> condition, int seconds = 60)
+        {
+            for (int i = 0; i < seconds * 10 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(condition(), "timed out");
+        }
+
+        /// <summary>The text of a stand-in image: the lines of dism's /Get-ImageInfo.</summary>
+        public static string Image(string name, string description, string arch = "x64")
+        {
+            return "Index : 1\nName : " + name + "\nDescription : " + description + "\nSize : 16,123,456,789 bytes\nArchitecture : " + arch
+                + "\nVersion : 10.0.22621\nEdition : Professional\nLanguages :\n        en-US (Default)\n";
         }
 
         public static FieldInfo Field(string name)
@@ -115,8 +155,7 @@ namespace Startnet.Tests
 
         public static object Get(object main, string name)
         {
-            object value = Field(name).GetValue(main);
-            return value is Control control ? control : value;
+            return Field(name).GetValue(main);
         }
 
         public static void Set(object main, string name, object value)
@@ -144,22 +183,103 @@ namespace Startnet.Tests
             return new System.Resources.ResourceManager("Startnet.languages." + lang, typeof(Main).Assembly).GetString(key);
         }
 
-        /// <summary>Answers the next message box titled title with result, from another thread.</summary>
-        public static void Answer(string title, DialogResult result)
+        /// <summary>Answers the next message box titled title with result, from another thread; the event is set once answered.</summary>
+        public static ManualResetEvent Answer(string title, DialogResult result)
         {
+            var answered = new ManualResetEvent(false);
             new Thread(() =>
             {
-                for (int i = 0; i < 300; i++)
+                for (int i = 0; i < 300 && !answered.WaitOne(100); i++)
                 {
-                    Thread.Sleep(100);
                     Form box = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.GetType().Name == "MessageBoxForm"));
                     if (box != null)
                     {
                         box.Invoke(new Action(() => box.DialogResult = result));
-                        return;
+                        answered.Set();
                     }
                 }
             }) { IsBackground = true }.Start();
+            return answered;
+        }
+
+        /// <summary>Main_Load's worker up to the storage search: BIOS, built-in disks, ini -> GUI, image storage.</summary>
+        public static void Detect(Main main)
+        {
+            Job(() =>
+            {
+                Call(main, "InitBios");
+                Call(main, "InitBuiltInDisk");
+                Call(main, "InitGuiValueFromIni", Main.USER_INTERFACE_FILE_PATH, true);
+                Call(main, "InitImageStorageDevice", true, true);
+            });
+        }
+
+        /// <summary>
+        /// Waits until Application.Exit has closed main. When the exit came from the UI thread its loop ends; when it came
+        /// from a worker, Mono quits the worker's queue and leaves the UI loop running: it is left, and the next form gets a new one.
+        /// </summary>
+        public static void WaitForExit(Main main)
+        {
+            WaitFor(() => main.IsDisposed);
+            uiThread.Join(5000);
+            uiThread = null;
+        }
+
+        public static void Click(Main main, string button)
+        {
+            Ui(() => { Control<Button>(main, button).PerformClick(); return 0; });
+        }
+    }
+
+    /// <summary>
+    /// Files and folders at the file system root, the only drive that Mono lists on Linux (the stand-in USB key
+    /// is /Images, an installed Windows is /Windows\System32); removed at the end, a present /Images set aside meanwhile.
+    /// </summary>
+    public sealed class RootFs : IDisposable
+    {
+        private const string Aside = "/Images.startnet-tests";
+        private readonly List<string> made = new List<string>();
+
+        public RootFs()
+        {
+            if (Directory.Exists("/Images"))
+            {
+                Directory.Move("/Images", Aside);
+            }
+        }
+
+        public RootFs Dir(string name)
+        {
+            Directory.CreateDirectory(Track(name));
+            return this;
+        }
+
+        public RootFs File(string name, string text)
+        {
+            System.IO.File.WriteAllText(Track(name), text);
+            return this;
+        }
+
+        public string Track(string name)
+        {
+            made.Insert(0, "/" + name);
+            return "/" + name;
+        }
+
+        public void Dispose()
+        {
+            foreach (string path in made)
+            {
+                if (Directory.Exists(path))
+                {
+                    Directory.Delete(path, true);
+                }
+                System.IO.File.Delete(path);
+            }
+            if (Directory.Exists(Aside))
+            {
+                Directory.Move(Aside, "/Images");
+            }
         }
     }
 }
