@@ -89,7 +89,13 @@ namespace Startnet.Tests
             Main.DISMCOMMAND = "dism.exe";
             return Ui(() =>
             {
+                // One window at a time, and no clock: Mono's forms do not bear other threads' calls well.
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    form.Close();
+                }
                 var main = new Main(lang);
+                ((System.Timers.Timer)Get(main, "_timer")).Stop();
                 main.Load -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), main, "Main_Load");
                 main.Show();
                 Call(main, "InitGUI");
