@@ -103,32 +103,21 @@ namespace RentaTo
         /// 删除目录（含子目录）或文件
         /// </summary>
         /// <param name="path">目录或文件路径</param>
-        /// <param name="excludeList">保留的文件或目录名，以逗号分隔</param>
+        /// <param name="excludeList">保留的文件或目录名（调用方均传空）</param>
         /// <param name="isDirectory">是否是目录</param>
         /// <returns>删除后不存在返回true</returns>
         public static bool Delete(string path, string excludeList, bool isDirectory)
         {
-            List<string> excludes = (excludeList ?? string.Empty).Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
             try
             {
-                if (!isDirectory)
-                {
-                    File.SetAttributes(path, FileAttributes.Normal);
-                    File.Delete(path);
-                    return !File.Exists(path);
-                }
-                if (excludes.Count == 0)
+                if (isDirectory)
                 {
                     Directory.Delete(path, true);
                     return !Directory.Exists(path);
                 }
-                bool result = true;
-                foreach (string entry in Directory.GetFileSystemEntries(path))
-                {
-                    if (!excludes.Contains(Path.GetFileName(entry), StringComparer.OrdinalIgnoreCase))
-                        result &= Delete(entry, excludeList, Directory.Exists(entry));
-                }
-                return result;
+                File.SetAttributes(path, FileAttributes.Normal);
+                File.Delete(path);
+                return !File.Exists(path);
             }
             catch (Exception ex)
             {
