@@ -138,6 +138,8 @@ namespace Startnet
             lbRunTitle.TextAlign = ContentAlignment.MiddleLeft;
             lbTime.Font = new Font(SystemFonts.DefaultFont.FontFamily, 12F, FontStyle.Bold);
             lbTime.Text = "00:00:00";
+            lbTime.BackColor = Color.Black;
+            lbTime.ForeColor = SystemColors.Control;
             lbTime.TextAlign = ContentAlignment.MiddleRight;
             rbLog.Dock = DockStyle.Fill;
             rbLog.ReadOnly = true;
