@@ -670,7 +670,7 @@ namespace Startnet
                     ShowLogInfo(errorColor, 0, "Current dir exist:" + wimFile);
                     return false;
                 }
-                ShowLogInfo(System.Drawing.Color.Black, 5, LocRM.GetString("captureImage_capture"));
+                ShowLogInfo(System.Drawing.Color.Black, 5, string.Format(LocRM.GetString("captureImage_capture"), ImageType.WIM.ToString()));
                 List<string> cmdArgs = new List<string>
                 {
                     "/Capture-Image",
