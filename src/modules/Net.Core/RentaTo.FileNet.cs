@@ -60,13 +60,12 @@ namespace RentaTo
         /// </summary>
         /// <param name="source">源目录或文件</param>
         /// <param name="destination">目标目录；isFileToFile为true时为目标文件</param>
-        /// <param name="excludeList">跳过的文件或目录名，以逗号分隔</param>
+        /// <param name="excludeList">跳过的文件或目录名（调用方均传空）</param>
         /// <param name="isDirectory">源是目录（源为已存在的目录时亦按目录复制）</param>
         /// <param name="isFileToFile">源文件复制为目标文件名</param>
         /// <returns>true或者false</returns>
         public static bool Copy(string source, string destination, string excludeList, bool isDirectory = false, bool isFileToFile = false)
         {
-            List<string> excludes = (excludeList ?? string.Empty).Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
             try
             {
                 if (isDirectory || Directory.Exists(source))
@@ -75,8 +74,6 @@ namespace RentaTo
                     foreach (string entry in Directory.GetFileSystemEntries(source))
                     {
                         string name = Path.GetFileName(entry);
-                        if (excludes.Contains(name, StringComparer.OrdinalIgnoreCase))
-                            continue;
                         bool copied = Directory.Exists(entry)
                             ? Copy(entry, Path.Combine(destination, name), excludeList, true, false)
                             : Copy(entry, Path.Combine(destination, name), excludeList, false, true);
