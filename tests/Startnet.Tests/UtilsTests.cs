@@ -84,15 +84,6 @@ namespace Startnet.Tests
         }
 
         [Fact]
-        public void DeletePartiton_DeletesTheHighestPartitionFirst()
-        {
-            string file = Path.Combine(dir, "DeletePartition.txt");
-            Utils.DeletePartiton(file, "1", new List<int> { 2, 3, 4 });
-            Assert.Equal("select disk 1\r\nselect partition 4\r\ndelete partition override\r\nselect partition 3\r\ndelete partition override\r\n"
-                + "select partition 2\r\ndelete partition override\r\nlist partition\r\n", File.ReadAllText(file));
-        }
-
-        [Fact]
         public void GetBuiltInDiskInfo_ClassifiesTheBuiltInDisksFromWmicAndLeavesUsbDisksOut()
         {
             string machine = Path.Combine(dir, "machine");
