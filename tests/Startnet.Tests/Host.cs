@@ -31,6 +31,8 @@ namespace Startnet.Tests
             Environment.SetEnvironmentVariable("STARTNET_MACHINE", Machine);
             Environment.SetEnvironmentVariable("STARTNET_CALLS", Calls);
             Environment.SetEnvironmentVariable("SystemDrive", "X:");
+            // No X input method: Mono's X11 driver races it when a worker's message box opens while the UI thread reads X events.
+            Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
             Environment.CurrentDirectory = Temp;
         }
 
@@ -99,6 +101,9 @@ namespace Startnet.Tests
                 main.Load -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), main, "Main_Load");
                 main.Show();
                 Call(main, "InitGUI");
+                // Hidden, with its handles kept, so that nothing paints: the program sets controls from its workers,
+                // and under Mono these share GDI+ and the control lists with the thread that paints.
+                main.Hide();
                 return main;
             });
         }
@@ -145,6 +150,13 @@ namespace Startnet.Tests
                 Thread.Sleep(100);
             }
             Assert.True(condition(), "timed out");
+        }
+
+        /// <summary>Waits for text in the log of a job that a button started, then for its worker to give the GUI back: it is done before the next test.</summary>
+        public static void WaitForJob(Main main, string text)
+        {
+            WaitFor(() => Log(main).Contains(text));
+            WaitFor(() => Ui(() => Control<Button>(main, "btnReCall").Enabled));
         }
 
         /// <summary>The text of a stand-in image: the lines of dism's /Get-ImageInfo.</summary>
@@ -233,7 +245,8 @@ namespace Startnet.Tests
 
         public static void Click(Main main, string button)
         {
-            Ui(() => { Control<Button>(main, button).PerformClick(); return 0; });
+            // PerformClick does nothing on a hidden button: OnClick raises Click as a pressed button does.
+            Ui(() => Call(Control<Button>(main, button), "OnClick", EventArgs.Empty));
         }
     }
 

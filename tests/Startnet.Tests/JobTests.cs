@@ -190,7 +190,7 @@ namespace Startnet.Tests
                 Host.Detect(main);
                 Host.Answer(Title, DialogResult.Yes);
                 Host.Click(main, "btnCaptureImage");
-                Host.WaitFor(() => Host.Log(main).Contains(T("captureImage_complete")));
+                Host.WaitForJob(main, T("captureImage_complete"));
                 Assert.Contains(@"dism.exe /Capture-Image /ImageFile:/images\Install.wim /CaptureDir:/:\ /Name:CaptureImage /Compress:fast", Host.CallLog());
                 Assert.Contains("Name : CaptureImage", File.ReadAllText(image));
 
@@ -212,7 +212,7 @@ namespace Startnet.Tests
                 Host.Detect(main);
                 Host.Answer(Title, DialogResult.Yes);
                 Host.Click(main, "btnCaptureImage");
-                Host.WaitFor(() => Host.Log(main).Contains(T("captureImage_complete")));
+                Host.WaitForJob(main, T("captureImage_complete"));
                 Assert.Contains(@"dism.exe /Capture-FFU /ImageFile:/Images\install.FFU /CaptureDrive:\\.\physicalDrive0 /Name:Capture_FFU /description:512105932800", Host.CallLog());
                 Assert.Contains("Description : 512105932800", File.ReadAllText(image));
             }
@@ -230,14 +230,14 @@ namespace Startnet.Tests
                 Host.Set(null, "SELECTED_IMAGE_STORAGE_DEVICE", "/");
                 Host.Answer(Title, DialogResult.Yes);
                 Host.Click(main, "btnCaptureImage");
-                Host.WaitFor(() => Host.Log(main).Contains(T("captureImage_complete") + "->/ghostSystem.wim"));
+                Host.WaitForJob(main, T("captureImage_complete") + "->/ghostSystem.wim");
                 Assert.Contains("Name : QUADAREL_GHOST_IMAGE", File.ReadAllText(image));
 
                 Host.Ui(() => Host.Control<Control>(main, "tlpGhost").Enabled = true);
                 Host.Ui(() => Host.Control<RadioButton>(main, "rbtnRestore").Checked = true);
                 Host.Answer(Title, DialogResult.Yes);
                 Host.Click(main, "btnReCall");
-                Host.WaitFor(() => Host.Log(main).Contains(T("applyImage_sourceComplete")));
+                Host.WaitForJob(main, T("applyImage_sourceComplete"));
                 Assert.Contains("cmd.exe /c format / /FS:NTFS /v:Windows /Q /y", Host.CallLog());
                 Assert.Contains("dism.exe /Apply-Image /ImageFile:/ghostSystem.wim /ApplyDir:/ /Index:1", Host.CallLog());
             }
@@ -252,7 +252,7 @@ namespace Startnet.Tests
                 Host.Detect(main);
                 Host.Answer(Title, DialogResult.Yes);
                 Host.Click(main, "btnReCall");
-                Host.WaitFor(() => Host.Log(main).Contains(T("applyImage_formatDisk_yes")));
+                Host.WaitForJob(main, T("applyImage_formatDisk_yes"));
                 Assert.Contains("ReApply image...", Host.Log(main));
                 Assert.Contains(T("initStorage_selected") + "/", Host.Log(main));
             }
