@@ -27,6 +27,11 @@ namespace Startnet
             }
         }
 
+        private T RunOnUi<T>(Func<T> func)
+        {
+            return rbLog.InvokeRequired ? (T)rbLog.Invoke(func) : func();
+        }
+
         public void ShowLogInfo(Color color, int progress, string message)
         {
             RunOnUi(() =>

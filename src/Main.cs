@@ -177,12 +177,12 @@ namespace Startnet
 
                     if (InitBuiltInDisk())
                     {
-                        InitGuiValueFromIni(USER_INTERFACE_FILE_PATH, true);
+                        RunOnUi(() => InitGuiValueFromIni(USER_INTERFACE_FILE_PATH, true));
 
                         if (!IsRunWinPE)
                         {
                             _stopWath.Stop();
-                            MessageBox.Show(this, LocRM.GetString("msg_onlyForPE"), LocRM.GetString("msg_title"));
+                            RunOnUi(() => MessageBox.Show(this, LocRM.GetString("msg_onlyForPE"), LocRM.GetString("msg_title")));
                             Application.Exit();
                             return;
                         }
@@ -193,7 +193,7 @@ namespace Startnet
                             if (IsOnlyStartWinPE)
                             {
                                 _stopWath.Stop();
-                                progressBar.Value = 0;
+                                SetProgress(0);
                                 ShowLogInfo(passColor, 0, "Let me stop here");
                                 if (sINIIMAGEINFO.iniCaptureImageType == Utils.ImageType.WIM.ToString())
                                 {
@@ -306,13 +306,13 @@ namespace Startnet
                     if (tempBiosInfo.ToLower().Contains("american") || tempBiosInfo.ToLower().Contains("alaska"))
                     {
                         BIOS_VENDOR = "American";
-                        rbtnAmi.Checked = true;
+                        RunOnUi(() => rbtnAmi.Checked = true);
                         break;
                     }
                     else if (tempBiosInfo.ToLower().Contains("insyde"))
                     {
                         BIOS_VENDOR = "Insyde";
-                        rbtnInsyde.Checked = true;
+                        RunOnUi(() => rbtnInsyde.Checked = true);
                         break;
                     }
                 }
@@ -321,7 +321,7 @@ namespace Startnet
 
             if (BIOS_VENDOR=="other")
             {
-                rbtnOtherBios.Checked = true;
+                RunOnUi(() => rbtnOtherBios.Checked = true);
             }
         }
 
@@ -359,7 +359,7 @@ namespace Startnet
                         case "eMMC":
                             {
                                 eMMCCount++;
-                                rbtneMMC.Enabled = true;
+                                RunOnUi(() => rbtneMMC.Enabled = true);
                                 Index_eMMC = builtInDiskInfo[i].DiskIndex;
                                 ParCount_eMMC = builtInDiskInfo[i].DiskPartitionCount;
                             }
@@ -377,7 +377,7 @@ namespace Startnet
                                 }
 
 
-                                rbtnSSD.Enabled = true;
+                                RunOnUi(() => rbtnSSD.Enabled = true);
                                 Index_SSD = builtInDiskInfo[i].DiskIndex;
                                 ParCount_SSD = builtInDiskInfo[i].DiskPartitionCount;
                             }
@@ -385,7 +385,7 @@ namespace Startnet
                         case "HDD":
                             {
                                 HDDCount++;
-                                rbtnDisk.Enabled = true;
+                                RunOnUi(() => rbtnDisk.Enabled = true);
                                 Index_IDE = builtInDiskInfo[i].DiskIndex;
                                 ParCount_IDE = builtInDiskInfo[i].DiskPartitionCount;
                             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -44,7 +45,17 @@ namespace Startnet.Tests
             using (new RootFs())
             {
                 Main main = Host.NewMain("en-US", "[Setting]\nTargetDisk=Disk\nCName=OS\nCSize=60\nFormatTargetDisk=1\n");
-                Host.Ui(() => Host.Call(main, "Main_Load", main, EventArgs.Empty));
+                // The worker sets the controls through the UI thread, the only one that may touch them.
+                var setOffUi = new List<string>();
+                Host.Ui(() =>
+                {
+                    int ui = Thread.CurrentThread.ManagedThreadId;
+                    Func<string, EventHandler> record = name => (s, e) => { if (Thread.CurrentThread.ManagedThreadId != ui) setOffUi.Add(name); };
+                    Host.Control<RadioButton>(main, "rbtnAmi").CheckedChanged += record("rbtnAmi");
+                    Host.Control<RadioButton>(main, "rbtnSSD").EnabledChanged += record("rbtnSSD");
+                    Host.Control<TextBox>(main, "tbCSize").TextChanged += record("tbCSize");
+                    return Host.Call(main, "Main_Load", main, EventArgs.Empty);
+                });
                 Host.WaitFor(() => Host.Log(main).Contains(T("initStorage_noWDS")));
                 Host.Ui(() =>
                 {
@@ -63,6 +74,7 @@ namespace Startnet.Tests
                 // Nothing found to apply from: ghost mode, and no disk was touched.
                 Assert.True(Host.Ui(() => Host.Control<Control>(main, "tlpGhost").Enabled));
                 Assert.DoesNotContain("diskpart", Host.CallLog());
+                Assert.Empty(setOffUi);
             }
         }
 

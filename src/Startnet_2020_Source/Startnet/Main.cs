@@ -252,7 +252,7 @@ namespace Startnet
             ProcessGuiComponent(false);
             try
             {
-                lbRunTitle.Text = Status.Capture.ToString();
+                RunOnUi(() => lbRunTitle.Text = Status.Capture.ToString());
                 string systemDriveLetter = string.IsNullOrEmpty(targetDrive) ? CheckSystemPartitionVolume() : targetDrive;
                 //prepare process
                 if (string.IsNullOrEmpty(systemDriveLetter))
@@ -319,7 +319,7 @@ namespace Startnet
             ProcessGuiComponent(true);
             if (_stopWath.IsRunning)
             {
-                this.lbTime.ForeColor = passColor;
+                RunOnUi(() => this.lbTime.ForeColor = passColor);
                 _stopWath.Stop();
             }
         }
@@ -328,7 +328,7 @@ namespace Startnet
             ProcessGuiComponent(false);
             try
             {
-                lbRunTitle.Text = Status.Capture.ToString();
+                RunOnUi(() => lbRunTitle.Text = Status.Capture.ToString());
                 string systemDriveLetter = string.IsNullOrEmpty(targetDrive) ? CheckSystemPartitionVolume() : targetDrive;
                 //prepare process
                 if (string.IsNullOrEmpty(systemDriveLetter))
@@ -414,7 +414,7 @@ namespace Startnet
             ProcessGuiComponent(true);
             if (_stopWath.IsRunning)
             {
-                this.lbTime.ForeColor = passColor;
+                RunOnUi(() => this.lbTime.ForeColor = passColor);
                 _stopWath.Stop();
             }
         }
@@ -686,7 +686,7 @@ namespace Startnet
                 ShowLogInfo(passColor, 100, "============================");
                 ShowLogInfo(passColor, 100, string.Format("      {0}->{1}ghostSystem.wim", LocRM.GetString("captureImage_complete"), saveToPath));
                 ShowLogInfo(passColor, 100, "============================");
-                this.tlpGhost.Enabled = false;
+                RunOnUi(() => this.tlpGhost.Enabled = false);
                 return true;
             }
             catch (Exception ex)
@@ -738,7 +738,7 @@ namespace Startnet
                 ShowLogInfo(passColor, 100, "============================");
                 ShowLogInfo(passColor, 100, string.Format("      {0}->From {1}", LocRM.GetString("applyImage_sourceComplete"), restoreImage));
                 ShowLogInfo(passColor, 100, "============================");
-                this.tlpGhost.Enabled = false;
+                RunOnUi(() => this.tlpGhost.Enabled = false);
                 return true;
             }
             catch (Exception ex)
@@ -777,13 +777,13 @@ namespace Startnet
             _stopWath.Restart();
             new Thread(() =>
             {
-                rbLog.Text = "";
+                RunOnUi(() => rbLog.Text = "");
                 if (IsRestoreSystem)
                 {
                     Color resultColor = OneKeyRestoreSystem(ghostImagePath) ? passColor : errorColor;
                     if (_stopWath.IsRunning)
                     {
-                        this.lbTime.ForeColor = resultColor;
+                        RunOnUi(() => this.lbTime.ForeColor = resultColor);
                         _stopWath.Stop();
                     }
                     ProcessGuiComponent(true);

@@ -32,7 +32,7 @@ namespace Startnet
                 }
                 if (cbFormatDisk.Checked)
                 {
-                    lbRunTitle.Text = Utils.Status.Clean.ToString();
+                    RunOnUi(() => lbRunTitle.Text = Utils.Status.Clean.ToString());
                     ShowLogInfo(Color.Black, 30, LocRM.GetString("applyImage_formatDisk"));
                     if (this.FormatBuiltInDisk(SELECTED_DISK, IsLowlevelFormatDisk))
                     {
@@ -73,8 +73,8 @@ namespace Startnet
                             if (IS_SOURCE_IMAGE)
                             {
                                 _stopWath.Stop();
-                                if (MessageBox.Show(this, "Installing BaseOS", LocRM.GetString("msg_title"),
-                                        MessageBoxButtons.YesNo) == DialogResult.No)
+                                if (RunOnUi(() => MessageBox.Show(this, "Installing BaseOS", LocRM.GetString("msg_title"),
+                                        MessageBoxButtons.YesNo)) == DialogResult.No)
                                 {
                                     ShowLogInfo(errorColor, 0, "Do not install source image");
                                     ProcessGuiComponent(true);
@@ -82,14 +82,14 @@ namespace Startnet
                                 }
                                 _stopWath.Start();
                             }
-                            lbRunTitle.Text = Utils.Status.ApplyR.ToString();
+                            RunOnUi(() => lbRunTitle.Text = Utils.Status.ApplyR.ToString());
                             if (TARGET_IMAGE_FILE.ToLower().Contains("modify"))
                             {
-                                lbRunTitle.Text = Utils.Status.ApplyM.ToString();
+                                RunOnUi(() => lbRunTitle.Text = Utils.Status.ApplyM.ToString());
                             }
                             else if (TARGET_IMAGE_FILE.ToLower().Contains("baseos"))
                             {
-                                lbRunTitle.Text = Utils.Status.ApplyB.ToString();
+                                RunOnUi(() => lbRunTitle.Text = Utils.Status.ApplyB.ToString());
                             }
                             this.RunScriptFileFromIniFile(Main.USER_INTERFACE_FILE_PATH,
                                 IS_SOURCE_IMAGE ? "SourceImageRunScripts" : "ReleaseImageRunScripts",
@@ -128,7 +128,7 @@ namespace Startnet
                                     return;
                                 }
                             }
-                            this.cbReBuiltOs.Checked = !isCleanDisk;
+                            RunOnUi(() => this.cbReBuiltOs.Checked = !isCleanDisk);
                             ShowLogInfo(Color.Black, 15, LocRM.GetString("applyImage_createPartitions"));
                             if (!CreateApplyImageDiskPartition(SELECTED_DISK, IS_SOURCE_IMAGE, IsEfiForDualOs))
                             {
@@ -163,7 +163,7 @@ namespace Startnet
                                 ProcessGuiComponent(true);
                                 if (_stopWath.IsRunning)
                                 {
-                                    lbTime.ForeColor = passColor;
+                                    RunOnUi(() => lbTime.ForeColor = passColor);
                                     _stopWath.Stop();
                                 }
                                 return;
@@ -195,7 +195,7 @@ namespace Startnet
                                 ShowLogInfo(passColor, 100, "============================");
                                 if (_stopWath.IsRunning)
                                 {
-                                    lbTime.ForeColor = passColor;
+                                    RunOnUi(() => lbTime.ForeColor = passColor);
                                     _stopWath.Stop();
                                 }
                             }
