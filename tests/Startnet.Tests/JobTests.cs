@@ -252,6 +252,8 @@ namespace Startnet.Tests
                 Host.WaitForJob(main, T("applyImage_sourceComplete"));
                 Assert.Contains("cmd.exe /c format / /FS:NTFS /v:Windows /Q /y", Host.CallLog());
                 Assert.Contains("dism.exe /Apply-Image /ImageFile:/ghostSystem.wim /ApplyDir:/ /Index:1", Host.CallLog());
+                // The boot files are built for the restored system (the drive is / here, C: in Windows PE).
+                Assert.Contains(@"cmd.exe /c /\Windows\System32\Bcdboot.exe /\WINDOWS", Host.CallLog());
             }
         }
 

@@ -730,7 +730,7 @@ namespace Startnet
                     return false;
                 }
                 ShowLogInfo(System.Drawing.Color.Black, 0, LocRM.GetString("applyImage_setBootEnv"));
-                if (!ExtApp("cmd.exe", new List<string> { "/c", sysVolLetter + @"Windows\System32\Reagentc.exe", sysVolLetter + @"WINDOWS" }, true))
+                if (!ExtApp("cmd.exe", new List<string> { "/c", sysVolLetter + @"\Windows\System32\Bcdboot.exe", sysVolLetter + @"\WINDOWS" }, true))
                 {
                     ShowLogInfo(errorColor, 0, LocRM.GetString("applyImage_setBootEnv_no") + "->\r\n" + ExeOutputLog);
                     return false;
