@@ -359,7 +359,7 @@ namespace Startnet
                     TARGET_RE_FILE = recoveryWim;
                 }
 
-                FileNet.Copy(TARGET_RE_FILE, PBR_FILE_PATH, excludelist, false, false);
+                FileNet.Copy(TARGET_RE_FILE, PBR_FILE_PATH + @"\Winre.wim", excludelist, false, true);
 
                 if (!File.Exists(@PBR_FILE_PATH + @"\Winre.wim"))
                 {

@@ -110,14 +110,19 @@ namespace Startnet.Tests
             {
                 Main main = Host.NewMain("en-US", "[Setting]\nTargetDisk=SSD\n[ImageInfo]\nPBRPartitionSize=480\n");
                 Host.Detect(main);
+                // Only the compressed WinRE is on the applied system (a plain file name on Linux): it becomes the recovery's Winre.wim.
+                string winre = Path.Combine(Host.Temp, @"W:\Windows\System32\Recovery\Winre.esd");
+                File.WriteAllText(winre, "winre");
                 Host.Job(() => Host.Call(main, "ApplyImageFromSelectedStorageDevice", false));
+                File.Delete(winre);
                 string calls = Host.CallLog();
                 Assert.Contains("select disk 0\nclean\nconvert gpt\ncreate partition efi size=260", calls);
                 Assert.Contains("set id=\"de94bba4-06d1-4d40-a16a-bfd50179d6ac\"", calls);
                 Assert.Contains(@"dism.exe /Apply-Image /ImageFile:/Images/install.wim /ApplyDir:W:\ /Index:1 /ScratchDir:W:\recycler", calls);
                 Assert.Contains(@"cmd.exe /c W:\Windows\System32\Bcdboot.exe W:\WINDOWS /l en-US /s S: /f all", calls);
-                // W:\Windows\System32\Recovery\Winre.wim is a plain file name on Linux, absent: the job stops at WinRE.
-                Assert.EndsWith(T("applyImage_backupRE_noFile"), Host.Log(main).Trim());
+                Assert.Equal("winre", File.ReadAllText(Path.Combine(Host.Temp, @"R:\Recovery\windowsre\Winre.wim")));
+                Assert.Contains(@"cmd.exe /c W:\Windows\System32\Reagentc.exe /SetREImage /Path R:\Recovery\windowsre /target W:\windows", calls);
+                Assert.Contains(T("applyImage_complete"), Host.Log(main));
             }
         }
 
