@@ -200,11 +200,18 @@ namespace Startnet.Tests
         [Fact]
         public void CaptureWim_FromTheButtonAndFromTheFactoryFlagFile()
         {
-            using (var root = new RootFs().Dir("Images").Dir(@"Windows\System32"))
+            using (var root = new RootFs().Dir("Images"))
             {
                 string image = root.Track(@"images\Install.wim");
                 Main main = Host.NewMain();
                 Host.Detect(main);
+                // No installed Windows: the capture stops, gives the GUI back and stops the clock.
+                Host.Answer(Title, DialogResult.Yes);
+                Host.Click(main, "btnCaptureImage");
+                Host.WaitForJob(main, T("captureImage_system_no"));
+                Assert.False(((System.Diagnostics.Stopwatch)Host.Get(main, "_stopWath")).IsRunning);
+
+                root.Dir(@"Windows\System32");
                 Host.Answer(Title, DialogResult.Yes);
                 Host.Click(main, "btnCaptureImage");
                 Host.WaitForJob(main, T("captureImage_complete"));
@@ -222,11 +229,17 @@ namespace Startnet.Tests
         [Fact]
         public void CaptureFfu_CapturesTheWholeDiskWithItsSize()
         {
-            using (var root = new RootFs().Dir("Images").Dir(@"Windows\System32"))
+            using (var root = new RootFs().Dir("Images"))
             {
                 string image = root.Track(@"Images\install.FFU");
                 Main main = Host.NewMain("en-US", "[ImageInfo]\nCaptureImageType=FFU\n");
                 Host.Detect(main);
+                Host.Answer(Title, DialogResult.Yes);
+                Host.Click(main, "btnCaptureImage");
+                Host.WaitForJob(main, T("captureImage_system_no"));
+                Assert.False(((System.Diagnostics.Stopwatch)Host.Get(main, "_stopWath")).IsRunning);
+
+                root.Dir(@"Windows\System32");
                 Host.Answer(Title, DialogResult.Yes);
                 Host.Click(main, "btnCaptureImage");
                 Host.WaitForJob(main, T("captureImage_complete"));

@@ -250,6 +250,7 @@ namespace Startnet
         void CaptureImage(string targetDrive = null)//capture and update image-runADK support sysprep
         {
             ProcessGuiComponent(false);
+            Color resultColor = errorColor;
             try
             {
                 RunOnUi(() => lbRunTitle.Text = Status.Capture.ToString());
@@ -311,21 +312,26 @@ namespace Startnet
                 ShowLogInfo(passColor, 100, "============================");
                 ShowLogInfo(passColor, 100, "      " + LocRM.GetString("captureImage_complete"));
                 ShowLogInfo(passColor, 100, "============================");
+                resultColor = passColor;
             }
             catch (Exception ex)
             {
                 ShowLogInfo(errorColor, 0, "CaptureImage::\r\n" + ex.Message);
             }
-            ProcessGuiComponent(true);
-            if (_stopWath.IsRunning)
+            finally
             {
-                RunOnUi(() => this.lbTime.ForeColor = passColor);
-                _stopWath.Stop();
+                ProcessGuiComponent(true);
+                if (_stopWath.IsRunning)
+                {
+                    RunOnUi(() => this.lbTime.ForeColor = resultColor);
+                    _stopWath.Stop();
+                }
             }
         }
         void CaptureImageEx(string targetDrive = null)//capture whole disk as FFU image
         {
             ProcessGuiComponent(false);
+            Color resultColor = errorColor;
             try
             {
                 RunOnUi(() => lbRunTitle.Text = Status.Capture.ToString());
@@ -406,16 +412,20 @@ namespace Startnet
                 ShowLogInfo(passColor, 100, "============================");
                 ShowLogInfo(passColor, 100, "      " + LocRM.GetString("captureImage_complete"));
                 ShowLogInfo(passColor, 100, "============================");
+                resultColor = passColor;
             }
             catch (Exception ex)
             {
                 ShowLogInfo(errorColor, 0, "CaptureImageEx::\r\n" + ex.Message);
             }
-            ProcessGuiComponent(true);
-            if (_stopWath.IsRunning)
+            finally
             {
-                RunOnUi(() => this.lbTime.ForeColor = passColor);
-                _stopWath.Stop();
+                ProcessGuiComponent(true);
+                if (_stopWath.IsRunning)
+                {
+                    RunOnUi(() => this.lbTime.ForeColor = resultColor);
+                    _stopWath.Stop();
+                }
             }
         }
 
