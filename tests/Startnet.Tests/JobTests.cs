@@ -106,10 +106,16 @@ namespace Startnet.Tests
         [Fact]
         public void ApplyReleaseImage_PartitionsTheDiskAppliesTheImageAndSetsUpBoot()
         {
-            using (new RootFs().Dir("Images").File("Images/install.wim", Host.Image("Windows 11 Pro", "Windows 11 Pro")))
+            using (var root = new RootFs().Dir("Images"))
             {
                 Main main = Host.NewMain("en-US", "[Setting]\nTargetDisk=SSD\n[ImageInfo]\nPBRPartitionSize=480\n");
                 Host.Detect(main);
+                // No image yet: the job stops and gives the GUI back.
+                Host.Job(() => Host.Call(main, "ApplyImageFromSelectedStorageDevice", false));
+                Assert.Contains(T("applyImage_mapImage_no"), Host.Log(main));
+                Assert.True(Host.Ui(() => Host.Control<Button>(main, "btnReCall").Enabled));
+
+                root.File("Images/install.wim", Host.Image("Windows 11 Pro", "Windows 11 Pro"));
                 // Only the compressed WinRE is on the applied system (a plain file name on Linux): it becomes the recovery's Winre.wim.
                 string winre = Path.Combine(Host.Temp, @"W:\Windows\System32\Recovery\Winre.esd");
                 File.WriteAllText(winre, "winre");
@@ -195,6 +201,7 @@ namespace Startnet.Tests
             Host.Job(() => Host.Call(main, "ApplyImageFromSelectedStorageDevice", false));
             Assert.Contains("diskpart.exe /s x:\\FormatDisk.txt\nselect disk 0\nclean\n", Host.CallLog());
             Assert.Contains(T("applyImage_formatDisk_yes"), Host.Log(main));
+            Assert.True(Host.Ui(() => Host.Control<Button>(main, "btnReCall").Enabled));
         }
 
         [Fact]
@@ -278,9 +285,13 @@ namespace Startnet.Tests
         [Fact]
         public void ReCall_SearchesTheStorageAgainAndReApplies()
         {
+            Main main = Host.NewMain("en-US", "[Setting]\nFormatTargetDisk=1\n");
+            // No storage found yet: ReCall gives the GUI back, to be pressed again.
+            Host.Answer(Title, DialogResult.Yes);
+            Host.Click(main, "btnReCall");
+            Host.WaitForJob(main, T("initStorage_noWDS"));
             using (new RootFs().Dir("Images"))
             {
-                Main main = Host.NewMain("en-US", "[Setting]\nFormatTargetDisk=1\n");
                 Host.Detect(main);
                 Host.Answer(Title, DialogResult.Yes);
                 Host.Click(main, "btnReCall");

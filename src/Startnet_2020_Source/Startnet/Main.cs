@@ -803,8 +803,8 @@ namespace Startnet
                 if (InitImageStorageDevice(true, false))
                 {
                     ApplyImageFromSelectedStorageDevice(false);
-                    ProcessGuiComponent(true);
                 }
+                ProcessGuiComponent(true);
             })
             { IsBackground = false }.Start();
         }

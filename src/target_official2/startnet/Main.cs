@@ -282,7 +282,10 @@ namespace Startnet
             {
                 ShowLogInfo(errorColor, 0, "ApplyImageFromSelectedStorageDevice::\r\n" + ex.Message);
             }
-            ProcessGuiComponent(true);
+            finally
+            {
+                ProcessGuiComponent(true);
+            }
         }
 
         #region Image Process Method
