@@ -730,7 +730,7 @@ namespace Startnet
                 nsmgr.AddNamespace("ns", @"urn:schemas-microsoft-com:unattend");
 
                 XmlNodeList xlist = xdoc.SelectNodes("/ns:unattend/ns:settings", nsmgr);
-                foreach (XmlNode ism in xlist)
+                foreach (XmlNode ism in xlist.Cast<XmlNode>().ToList())
                 {
                     if (ism.Attributes["pass"].Value == "auditUser")
                     {

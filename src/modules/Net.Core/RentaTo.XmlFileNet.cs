@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.ServiceProcess;
 using System.Xml;
 
@@ -173,7 +174,7 @@ namespace RentaTo
                 XmlNamespaceManager man = new XmlNamespaceManager(mainXmlDoc.NameTable);
                 man.AddNamespace("ns", "urn:schemas-microsoft-com:unattend");
                 XmlNodeList mainNdList = mainXmlDoc.SelectNodes("/" + "ns:unattend/ns:settings", man);
-                foreach (XmlNode mainNd in mainNdList)
+                foreach (XmlNode mainNd in mainNdList.Cast<XmlNode>().ToList())
                 {
                     string attributeValue = mainNd.Attributes["pass"].Value;
                     switch (attributeValue)
