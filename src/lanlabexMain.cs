@@ -764,6 +764,7 @@ namespace Startnet
                                     break;
                                 }
                             }
+                            oobeWinCnt = string.Empty;
                         }
                     }
 

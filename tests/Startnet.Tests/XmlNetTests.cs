@@ -83,6 +83,12 @@ namespace Startnet.Tests
             Assert.Equal("W269N-WFGWX-YVC9B-4J6C9-T83GX", XmlNet.UpdateXmlDefaultKey(audit));
             Assert.Equal("LAB-PC01", XmlNet.ReadXmlNode(audit, "//*[local-name()='ComputerName']"));
 
+            // An oobeSystem block whose comments hold no Shell-Setup is dropped, as one without comments.
+            string noted = Path.Combine(dir, "Noted.xml");
+            File.WriteAllText(noted, "<unattend xmlns=\"urn:schemas-microsoft-com:unattend\"><settings pass=\"specialize\" /><settings pass=\"oobeSystem\"><!-- reseal to OOBE --><component name=\"Microsoft-Windows-Deployment\" /></settings></unattend>");
+            Assert.True(XmlNet.UpdateXmlAfterCopy(noted));
+            Assert.Equal(new[] { "specialize" }, Passes(noted));
+
             Assert.Equal(@"C:\Windows\Web\Wallpaper\OEM\oem.jpg", XmlNet.GetDefaultWallpaper(audit));
             Assert.Equal(@"C:\Recovery\OEM\MyOEM.exe /oobe /aon /debug", XmlNet.GetRunMyoemPathNode(audit, "oobe"));
 

@@ -207,6 +207,7 @@ namespace RentaTo
                                             xmlCommentText = xmlCommentText + ">";
                                             break;
                                         }
+                                        xmlCommentText = string.Empty;
                                     }
                                 }
                                 if (string.IsNullOrEmpty(xmlCommentText))
