@@ -54,6 +54,7 @@ namespace Startnet.Tests
             // Generic read/write through a namespace-free XPath; a node with attributes gives the named attribute.
             Assert.Equal("VK7JG-NPHTM-C97JM-9MPGT-3V66T", XmlNet.ReadXmlNode(audit, "//*[local-name()='ProductKey']"));
             Assert.Equal("auditUser", XmlNet.ReadXmlNode(audit, "//*[local-name()='settings'][2]", false, "pass"));
+            Assert.Equal("1cmd /c echo audit", XmlNet.ReadXmlNode(audit, "//*[local-name()='RunAsynchronousCommand']")); // no name: its text
             Assert.True(XmlNet.WriteXmlNode(audit, "//*[local-name()='ComputerName']", "LAB-PC01"));
             Assert.Equal("LAB-PC01", XmlNet.ReadXmlNode(audit, "//*[local-name()='ComputerName']"));
             Assert.False(XmlNet.WriteXmlNode(audit, "//*[local-name()='TimeZone']", "UTC"));

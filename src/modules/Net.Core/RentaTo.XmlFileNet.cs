@@ -32,7 +32,7 @@ namespace RentaTo
                     nd = xmlDoc.SelectSingleNode(xmlNode, nsm);
                 if (nd != null)
                 {
-                    if (nd.Attributes.Count > 0)
+                    if (nd.Attributes.Count > 0 && attributeName.Length > 0)
                     {
                         xmlInnerText = nd.Attributes[attributeName].Value;
                         return xmlInnerText;
