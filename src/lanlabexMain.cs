@@ -328,6 +328,7 @@ namespace Startnet
             catch (Exception ex)
             {
                 ShowLogInfo(errorColor, 0, "SetImageSingleInstance->" + ex.Message);
+                return false;
             }
             return true;
         }
@@ -677,7 +678,7 @@ namespace Startnet
                                 }
                             }
                         }
-                        if(iFlag == unatendFiles.Length)
+                        if(iFlag == unatendFiles.Count(File.Exists))
                         {
                             ShowLogInfo(Color.Black, 0, string.Format("This installed image updated to:[{0}]", edition.ToString()));
                             return true;

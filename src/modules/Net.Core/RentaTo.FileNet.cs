@@ -109,10 +109,12 @@ namespace RentaTo
             {
                 if (isDirectory)
                 {
-                    Directory.Delete(path, true);
+                    if (Directory.Exists(path))
+                        Directory.Delete(path, true);
                     return !Directory.Exists(path);
                 }
-                File.SetAttributes(path, FileAttributes.Normal);
+                if (File.Exists(path))
+                    File.SetAttributes(path, FileAttributes.Normal);
                 File.Delete(path);
                 return !File.Exists(path);
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.ServiceProcess;
+using System.Text.RegularExpressions;
 using System.Xml;
 
 namespace RentaTo
@@ -181,8 +182,9 @@ namespace RentaTo
                     {
                         case "specialize":
                             {
-                                if (!string.IsNullOrEmpty(defaultKey))
-                                    mainXmlDoc.SelectSingleNode("/ns:unattend/ns:settings/ns:component/ns:ProductKey", man).InnerText = defaultKey;
+                                XmlNode productKeyNd = mainXmlDoc.SelectSingleNode("/ns:unattend/ns:settings/ns:component/ns:ProductKey", man);
+                                if (!string.IsNullOrEmpty(defaultKey) && productKeyNd != null)
+                                    productKeyNd.InnerText = defaultKey;
                             }
                             break;
                         case "auditUser":
@@ -358,12 +360,12 @@ namespace RentaTo
                 {
                     if (arg.ToLower().Contains(excludeArgs[i]))
                     {
-                        arg = arg.Replace(excludeArgs[i], "");
+                        arg = Regex.Replace(arg, Regex.Escape(excludeArgs[i]), "", RegexOptions.IgnoreCase);
                     }
-                    if (arg.ToLower().Contains("aon"))
-                    {
-                        arg = arg.Replace("/aon", "/aof"); //关闭上传主机信息
-                    }
+                }
+                if (arg.ToLower().Contains("aon"))
+                {
+                    arg = arg.Replace("/aon", "/aof"); //关闭上传主机信息
                 }
 
                 mainXmlDoc.Load(xmlDocPath);
