@@ -561,7 +561,7 @@ namespace Startnet
                         {
                             ShowLogInfo(Color.Black, 0, string.Format("{0}{1}Unattend.xml", LocRM.GetString("share_copy"), destFile));
                             File.Delete(@"W:\Recovery\OEM\Backup\Unattend.xml");
-                            File.Move(@"W:\Recovery\OEM\Backup\Unattend_Audit.xml", @"W:\Windows\Panther\Unattend.xml");
+                            File.Move(@"W:\Recovery\OEM\Backup\Unattend_Audit.xml", @"W:\Recovery\OEM\Backup\Unattend.xml");
                         }
                     }
                 }

@@ -108,7 +108,7 @@ namespace Startnet.Tests
         {
             using (var root = new RootFs().Dir("Images"))
             {
-                Main main = Host.NewMain("en-US", "[Setting]\nTargetDisk=SSD\n[ImageInfo]\nPBRPartitionSize=480\n");
+                Main main = Host.NewMain("en-US", "[Setting]\nTargetDisk=SSD\nBackupUnattend=1\n[ImageInfo]\nPBRPartitionSize=480\n");
                 Host.Detect(main);
                 // No image yet: the job stops and gives the GUI back.
                 Host.Job(() => Host.Call(main, "ApplyImageFromSelectedStorageDevice", false));
@@ -119,8 +119,14 @@ namespace Startnet.Tests
                 // Only the compressed WinRE is on the applied system (a plain file name on Linux): it becomes the recovery's Winre.wim.
                 string winre = Path.Combine(Host.Temp, @"W:\Windows\System32\Recovery\Winre.esd");
                 File.WriteAllText(winre, "winre");
+                // The image's audit unattend, and its copy in Panther (W:\Windows\Panther\ is no folder on Linux): the recovery gets its OOBE form.
+                string unattend = "<unattend xmlns=\"urn:schemas-microsoft-com:unattend\"><settings pass=\"auditUser\" /><settings pass=\"oobeSystem\"><!--component name=\"Microsoft-Windows-Shell-Setup\"></component--></settings></unattend>";
+                root.File(@"Images\Unattend.xml", unattend);
+                File.WriteAllText(Path.Combine(Host.Temp, @"W:\Windows\Panther\Unattend.xml"), unattend);
                 Host.Job(() => Host.Call(main, "ApplyImageFromSelectedStorageDevice", false));
                 File.Delete(winre);
+                Assert.Contains("auditUser", File.ReadAllText(Path.Combine(Host.Temp, @"W:\Windows\Panther\Unattend.xml")));
+                Assert.DoesNotContain("auditUser", File.ReadAllText(Path.Combine(Host.Temp, @"W:\Recovery\OEM\Backup\Unattend.xml")));
                 string calls = Host.CallLog();
                 Assert.Contains("select disk 0\nclean\nconvert gpt\ncreate partition efi size=260", calls);
                 Assert.Contains("set id=\"de94bba4-06d1-4d40-a16a-bfd50179d6ac\"", calls);
