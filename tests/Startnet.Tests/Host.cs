@@ -31,7 +31,7 @@ namespace Startnet.Tests
             Environment.SetEnvironmentVariable("STARTNET_MACHINE", Machine);
             Environment.SetEnvironmentVariable("STARTNET_CALLS", Calls);
             Environment.SetEnvironmentVariable("SystemDrive", "X:");
-            // No X input method: Mono's X11 driver races it when a worker's message box opens while the UI thread reads X events.
+            // No X input method: Mono's X11 driver races it when a window opens off the thread that reads X events.
             Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
             Environment.CurrentDirectory = Temp;
         }
@@ -101,7 +101,7 @@ namespace Startnet.Tests
                 main.Load -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), main, "Main_Load");
                 main.Show();
                 Call(main, "InitGUI");
-                // Hidden, with its handles kept, so that nothing paints: the program sets controls from its workers,
+                // Hidden, with its handles kept, so that nothing paints: the program's workers still read controls (texts, checks),
                 // and under Mono these share GDI+ and the control lists with the thread that paints.
                 main.Hide();
                 return main;
