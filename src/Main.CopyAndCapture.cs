@@ -33,7 +33,7 @@ namespace Startnet
             string savePathSourceTemp = storagePath + @"\OEM";
             string savePathSourceOfflineUnattendx64 = storagePath + @"\Unattend64.xml";
             string savePathSourceModifyImageUnattendx64 = storagePath + @"\Unattend_m64.xml";
-            string driveLetter = string.Empty;
+            string excludeList = string.Empty;
             try
             {
                 if (TARGET_IMAGE_ARCH == OsArch.x86)
@@ -49,7 +49,7 @@ namespace Startnet
                 else
                 {
                     ShowLogInfo(System.Drawing.Color.Black, 0, LocRM.GetString("share_copy") + savePathSourcePermanent + " -> W:\\Factory\\");
-                    RentaTo.FileNet.Copy(savePathSourcePermanent, @"W:\Factory\", driveLetter, true, false);
+                    RentaTo.FileNet.Copy(savePathSourcePermanent, @"W:\Factory\", excludeList, true, false);
                 }
                 #endregion
                 if (IsModifyImage)
@@ -61,7 +61,7 @@ namespace Startnet
                     else
                     {
                         ShowLogInfo(System.Drawing.Color.Black, 0, LocRM.GetString("share_copy") + savePathSourceModifyImageUnattendx64 + " -> " + Path.GetDirectoryName(@"W:\Windows\Panther\Unattend.xml"));
-                        RentaTo.FileNet.Copy(savePathSourceModifyImageUnattendx64, @"W:\Windows\Panther\Unattend.xml", driveLetter, false, true);
+                        RentaTo.FileNet.Copy(savePathSourceModifyImageUnattendx64, @"W:\Windows\Panther\Unattend.xml", excludeList, false, true);
                     }
                     return;
                 }
@@ -70,7 +70,7 @@ namespace Startnet
                     if (Directory.Exists(savePathSourceTemp))
                     {
                         ShowLogInfo(System.Drawing.Color.Black, 0, LocRM.GetString("share_copy") + savePathSourceTemp + @" -> W:\Recovery\OEM\");
-                        if (RentaTo.FileNet.Copy(savePathSourceTemp, @"W:\Recovery\OEM\", driveLetter, true, false))
+                        if (RentaTo.FileNet.Copy(savePathSourceTemp, @"W:\Recovery\OEM\", excludeList, true, false))
                         {
                             ExtApp("cmd.exe", new List<string> { "/c", "Attrib +h", @"W:\Recovery" }, false);
                         }
@@ -83,7 +83,7 @@ namespace Startnet
                 else
                 {
                     ShowLogInfo(System.Drawing.Color.Black, 0, LocRM.GetString("share_copy") + savePathSourceOfflineUnattendx64 + " -> " + Path.GetDirectoryName(@"W:\Windows\Panther\Unattend.xml"));
-                    RentaTo.FileNet.Copy(savePathSourceOfflineUnattendx64, @"W:\Windows\Panther\Unattend.xml", driveLetter, false, true);
+                    RentaTo.FileNet.Copy(savePathSourceOfflineUnattendx64, @"W:\Windows\Panther\Unattend.xml", excludeList, false, true);
                 }
                 GetCopiedFileFromIniFile(iniFilePath, iniSection,
                     iniKey, systemDriveLetter, storagePath);
@@ -356,8 +356,7 @@ namespace Startnet
                     return;
                 }
                 ShowLogInfo(System.Drawing.Color.Black, 20, string.Format(LocRM.GetString("captureImage_capture"), ImageType.FFU.ToString()));
-                string driveFullName = string.Empty;
-                driveFullName = @"\\.\physicalDrive" + SELECTED_DISK;
+                string driveFullName = @"\\.\physicalDrive" + SELECTED_DISK;
                 TARGET_DISK_SIZE_L = Utils.GetBuiltInDiskInfo(SELECTED_DISK)[0].DiskSize_L;
                 List<string> cmdArgs;
                 if (string.IsNullOrEmpty(this.sINIIMAGEINFO.iniCaptureFFUCompress))
@@ -524,7 +523,7 @@ namespace Startnet
         }
         bool CleanupTempFilesForCapture(string systemDriveLetter, string selectedImageStorageDevice, string iniFilePath)
         {
-            bool errIdx = false;
+            bool isDeleteFailed = false;
             string wimFile = selectedImageStorageDevice + @"Images\Install.wim";
             try
             {
@@ -550,26 +549,26 @@ namespace Startnet
                 }
                 foreach (var item in delList)
                 {
-                    string logicPath = string.Empty;
+                    string excludeList = string.Empty;
                     if (Directory.Exists(item))
                     {
-                        if (!RentaTo.FileNet.Delete(item, logicPath, true))
+                        if (!RentaTo.FileNet.Delete(item, excludeList, true))
                         {
-                            errIdx = true;
+                            isDeleteFailed = true;
                         }
                     }
                     else if (File.Exists(item))
                     {
-                        if (!RentaTo.FileNet.Delete(item, logicPath, false))
+                        if (!RentaTo.FileNet.Delete(item, excludeList, false))
                         {
-                            errIdx = true;
+                            isDeleteFailed = true;
                         }
                     }
-                    if (errIdx)
+                    if (isDeleteFailed)
                     {
                         ShowLogInfo(System.Drawing.Color.DarkRed, 0, LocRM.GetString("share_delete_no") + item + "," + LocRM.GetString("share_skip"));
                     }
-                    errIdx = false;
+                    isDeleteFailed = false;
                 }
             }
             catch (Exception ex)
@@ -586,8 +585,8 @@ namespace Startnet
                 ShowLogInfo(System.Drawing.Color.DarkRed, 0, LocRM.GetString("share_found_no") + wimUnattendFilePath + "," + LocRM.GetString("share_skip"));
                 return;
             }
-            string logicPath = string.Empty;
-            if (!RentaTo.FileNet.Copy(wimUnattendFilePath, systemDriveLetter + @":\Windows\panther\", logicPath, false, false))
+            string excludeList = string.Empty;
+            if (!RentaTo.FileNet.Copy(wimUnattendFilePath, systemDriveLetter + @":\Windows\panther\", excludeList, false, false))
             {
                 ShowLogInfo(System.Drawing.Color.DarkRed, 0, LocRM.GetString("captureImage_updateUnattend_no"));
             }
@@ -628,30 +627,29 @@ namespace Startnet
             {
                 if (item.Length < 1)
                     continue;
-                string logicCopyPath = string.Empty;
+                string itemSavePath = string.Empty;
                 bool isDir = Directory.Exists(item) ? true : false;
                 if (File.Exists(item))
                 {
-                    logicCopyPath = savePath;
+                    itemSavePath = savePath;
                 }
                 if (isDir)
                 {
                     if (!Directory.Exists(item) ||
                         RentaTo.FileNet.IsDirectoryEmpty(item))
                         continue;
-                    logicCopyPath = savePath + Path.GetFileName(item) + "\\";
+                    itemSavePath = savePath + Path.GetFileName(item) + "\\";
                 }
-                if (logicCopyPath.Length >= 1)
+                if (itemSavePath.Length >= 1)
                 {
                     ShowLogInfo(System.Drawing.Color.Black, 0, item);
-                    RentaTo.FileNet.Copy(item, logicCopyPath, string.Empty, isDir, false);
+                    RentaTo.FileNet.Copy(item, itemSavePath, string.Empty, isDir, false);
                 }
             }
         }
         bool ModifyBCD()
         {
-            string info = "The specified entry thpe is invalid";
-            info = ExtAppStr("cmd.exe", new List<string> { "/c", "bcdedit.exe", "/enum", "{current}" });
+            string info = ExtAppStr("cmd.exe", new List<string> { "/c", "bcdedit.exe", "/enum", "{current}" });
             if (info.ToLower().Contains("ramdisk=") || info.ToLower().Contains("factory\\boot"))//clean up not standard bcd json->delete={current}->fc
             {
                 if (!ExtApp("cmd.exe", new List<string> { "/c", "bcdedit.exe", "/delete", "{current} /f" }, true))
