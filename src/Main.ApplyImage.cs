@@ -22,13 +22,13 @@ namespace Startnet
         {
             try
             {
-                bool pp = false;
+                bool isScriptWritten = false;
 
                 string listFile = @"x:\CreateApplyImage.txt";
 
                 if (IsSourceImage)
                 {
-                    pp = Utils.CreateSourceImagePartitions(listFile, targetDisk, false);
+                    isScriptWritten = Utils.CreateSourceImagePartitions(listFile, targetDisk, false);
                 }
                 else
                 {
@@ -43,10 +43,10 @@ namespace Startnet
                     partitionInfo.DName = tbDName.Text.ToLower() == "Local Disk".ToLower() ? string.Empty : tbDName.Text.Trim();
                     partitionInfo.RSize = PBR_PARTITON_SIZE;
                     partitionInfo.RecName = string.IsNullOrEmpty(tbRecName.Text) ? "Recovery" : tbRecName.Text.Trim();
-                    pp = Utils.CreateReleaseImagePartitions(listFile, targetDisk, partitionInfo, createEfiForDualOs);
+                    isScriptWritten = Utils.CreateReleaseImagePartitions(listFile, targetDisk, partitionInfo, createEfiForDualOs);
                 }
 
-                if (!pp)
+                if (!isScriptWritten)
                 {
                     ShowLogInfo(this.errorColor, 0, LocRM.GetString("share_found_no") + listFile);
                     return false;
@@ -54,16 +54,16 @@ namespace Startnet
 
                 if (Utils.ExtApp("diskpart.exe", new List<string> { "/s", listFile }))
                 {
-                    string chkP = string.Empty;
+                    string volumeLines = string.Empty;
 
                     foreach (var item in Utils.ExeOutputLog.Split('\r', '\n'))
                     {
                         if (item.ToLower().Contains("volume") && (item.ToLower().Contains("#") || item.ToLower().Contains("partition")) || item.Contains("--"))
                         {
-                            chkP += item + "\r\n";
+                            volumeLines += item + "\r\n";
                         }
                     }
-                    ShowLogInfo(Color.Black, 0, LocRM.GetString("applyImage_createPartitions_listVol") + "->\r\n" + chkP);
+                    ShowLogInfo(Color.Black, 0, LocRM.GetString("applyImage_createPartitions_listVol") + "->\r\n" + volumeLines);
                     return true;
                 }
                 else
@@ -247,19 +247,19 @@ namespace Startnet
         {
             try
             {
-                bool bWimboot = false;
+                bool applySiloedPackages = false;
                 if (imageArgs.ToLower().Contains("/wimboot"))
                 {
                     return true;
                 }
                 if (imageArgs.ToLower().Contains("/ea"))
                 {
-                    bWimboot = true;
+                    applySiloedPackages = true;
                 }
 
                 //process usmt.ppkg and usmt.spp siloed packages.
                 List<string> lspPkg = new List<string>();
-                if(bWimboot)
+                if(applySiloedPackages)
                 {
                     lspPkg = FileNet.MapFiles(targetImagePath, ".SPP", false, null);
                 }
@@ -283,7 +283,7 @@ namespace Startnet
                     }
                 }
 
-                if (bWimboot)
+                if (applySiloedPackages)
                 {
                     List<string> lspBackedUpPkg = FileNet.MapFiles(@"W:\Recovery\Customizations\", ".SPP", false, "USMT.SPP");
                     if (lspBackedUpPkg != null && lspBackedUpPkg.Count > 1) 
@@ -538,21 +538,21 @@ namespace Startnet
                     FileNet.Copy(recoveryPath, @"W:\Recovery\OEM\Backup\", excludeList);
                 }
 
-                bool bUdapte = false;
+                bool isUnattendCopied = false;
                 foreach (var file in unattendSrc)
                 {
                     if (File.Exists(file))
                     {
                         ShowLogInfo(Color.Black, 0, LocRM.GetString("share_copy") +  file + @" -> W:\Windows\Panther\");
-                        bUdapte = FileNet.Copy(file, @"W:\Windows\Panther\", excludeList);
-                        if (!bUdapte)
+                        isUnattendCopied = FileNet.Copy(file, @"W:\Windows\Panther\", excludeList);
+                        if (!isUnattendCopied)
                         {
                             ShowLogInfo(errorColor, 0, LocRM.GetString("share_copy_no")+ file);
                         }
                     }
                 }
 
-                if (bUdapte && IsUpdateUnattend)
+                if (isUnattendCopied && IsUpdateUnattend)
                 {
                     string destFile = @"W:\Windows\Panther\";
                     if (FileNet.Copy(destFile + @"Unattend.xml", @"W:\Recovery\OEM\Backup\Unattend_Audit.xml", excludeList, false, true))
@@ -662,7 +662,7 @@ namespace Startnet
                     }
                     else
                     {
-                        int iFlag = 0;
+                        int updatedCount = 0;
                         string[] unatendFiles = new string[] { @"W:\Windows\Panther\Unattend.xml", @"W:\Recovery\OEM\Backup\Unattend.xml" };
                         foreach (var item in unatendFiles)
                         {
@@ -674,11 +674,11 @@ namespace Startnet
                                 }
                                 else
                                 {
-                                    iFlag++;
+                                    updatedCount++;
                                 }
                             }
                         }
-                        if(iFlag == unatendFiles.Count(File.Exists))
+                        if(updatedCount == unatendFiles.Count(File.Exists))
                         {
                             ShowLogInfo(Color.Black, 0, string.Format("This installed image updated to:[{0}]", edition.ToString()));
                             return true;
@@ -731,24 +731,24 @@ namespace Startnet
                 nsmgr.AddNamespace("ns", @"urn:schemas-microsoft-com:unattend");
 
                 XmlNodeList xlist = xdoc.SelectNodes("/ns:unattend/ns:settings", nsmgr);
-                foreach (XmlNode ism in xlist.Cast<XmlNode>().ToList())
+                foreach (XmlNode settingsNode in xlist.Cast<XmlNode>().ToList())
                 {
-                    if (ism.Attributes["pass"].Value == "auditUser")
+                    if (settingsNode.Attributes["pass"].Value == "auditUser")
                     {
-                        ism.ParentNode.RemoveChild(ism);
+                        settingsNode.ParentNode.RemoveChild(settingsNode);
                         continue;
                     }
 
-                    if (ism.Attributes["pass"].Value != "oobeSystem")
+                    if (settingsNode.Attributes["pass"].Value != "oobeSystem")
                     {
                         continue;
                     }
 
-                    foreach (XmlNode ins in ism.ChildNodes)
+                    foreach (XmlNode childNode in settingsNode.ChildNodes)
                     {
-                        if (ins is XmlComment)
+                        if (childNode is XmlComment)
                         {
-                             oobeWinCnt = (ins as XmlComment).InnerText;
+                             oobeWinCnt = childNode.InnerText;
                             if (!string.IsNullOrEmpty(oobeWinCnt))
                             {
                                 if(!oobeWinCnt.Contains("<Mode>Audit</Mode>") && oobeWinCnt.Contains("Microsoft-Windows-Shell-Setup"))
@@ -771,11 +771,11 @@ namespace Startnet
 
                     if(string.IsNullOrEmpty(oobeWinCnt))
                     {
-                        ism.ParentNode.RemoveChild(ism);
+                        settingsNode.ParentNode.RemoveChild(settingsNode);
                     }
                     else
                     {
-                        ism.InnerXml = oobeWinCnt;
+                        settingsNode.InnerXml = oobeWinCnt;
                     }
                 }
                 xdoc.Save(xmlDocPath);
