@@ -598,8 +598,7 @@ namespace Startnet
                         }
                         foreach (int parIndex in delParList)
                         {
-                            string message = string.Format("Delete windows partition:{0}", parIndex);
-                            this.ShowLogInfo(Color.Black, 0, message);
+                            this.ShowLogInfo(Color.Black, 0, string.Format("Delete windows partition:{0}", parIndex));
                         }
                     }
                     else
@@ -610,24 +609,23 @@ namespace Startnet
                 }
                 if (hidParList.Count > 0)
                 {
-                    string trgetTxt = @"x:\HideVolume.txt";
-                    Utils.HideAndroidVolume(trgetTxt, targetDisk, hidParList);
-                    if (File.Exists(trgetTxt))
+                    string hideTxt = @"x:\HideVolume.txt";
+                    Utils.HideAndroidVolume(hideTxt, targetDisk, hidParList);
+                    if (File.Exists(hideTxt))
                     {
-                        if (!Utils.ExtApp("diskpart.exe", new List<string> { "/s", trgetTxt },true))
+                        if (!Utils.ExtApp("diskpart.exe", new List<string> { "/s", hideTxt },true))
                         {
                             this.ShowLogInfo(errorColor, 0, LocRM.GetString("applyImage_hideAndroidpartition_no") + "->\r\n" + Utils.ExeOutputLog);
                             result = false;
                         }
                         foreach (int volIndex in hidParList)
                         {
-                            string message = string.Format("Hide android volume:{0}", volIndex);
-                            this.ShowLogInfo(Color.Black, 0, message);
+                            this.ShowLogInfo(Color.Black, 0, string.Format("Hide android volume:{0}", volIndex));
                         }
                     }
                     else
                     {
-                        this.ShowLogInfo(errorColor, 0, LocRM.GetString("share_found_no") + trgetTxt);
+                        this.ShowLogInfo(errorColor, 0, LocRM.GetString("share_found_no") + hideTxt);
                         result = false;
                     }
                 }
@@ -676,7 +674,7 @@ namespace Startnet
             IsCleanDisk = true;
             try
             {
-                string[] MaintenancePartitons = new string[]{
+                string[] windowsPartitionTypeIds = new string[]{
                     "C12A7328-F81F-11D2-BA4B-00A0C93EC93B",
                     "E3C9E316-0B5C-4DB8-817D-F92DF00215AE",
                     "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC",
@@ -698,11 +696,11 @@ namespace Startnet
                     {
                         this.rbLog.AppendText(retStr + "\r\n");
                     }
-                    foreach (string son in MaintenancePartitons)
+                    foreach (string partitionTypeId in windowsPartitionTypeIds)
                     {
-                        if (retStr.ToLower().Contains(son.ToLower()))
+                        if (retStr.ToLower().Contains(partitionTypeId.ToLower()))
                         {
-                            if (son == "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7")
+                            if (partitionTypeId == "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7")
                             {
                                 if (vaildOSPar)
                                 {
@@ -737,8 +735,7 @@ namespace Startnet
                     {
                         foreach (int PartNum in deletePars)
                         {
-                            string message = string.Format("Delete windows partition:{0}", PartNum);
-                            ShowLogInfo(Color.Black, 0, message);
+                            ShowLogInfo(Color.Black, 0, string.Format("Delete windows partition:{0}", PartNum));
                         }
                         ShowLogInfo(Color.Black, 0, string.Format("List partition->\r\n{0}", Utils.ExeOutputLog));
                         return true;
