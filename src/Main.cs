@@ -237,8 +237,7 @@ namespace Startnet
                 }
 
 
-                byte[] fileContent = new byte[Properties.Resources.Startnet.Length - 1 + 1];
-                fileContent = Encoding.UTF8.GetBytes(Properties.Resources.Startnet);
+                byte[] fileContent = Encoding.UTF8.GetBytes(Properties.Resources.Startnet);
                 using (FileStream newFileStream = new FileStream(iniFilePath, FileMode.Create, FileAccess.Write))
                 {
                     newFileStream.Write(fileContent, 0, fileContent.Length);
@@ -422,7 +421,7 @@ namespace Startnet
             IsCpuHighPerformance = ((FileNet.ReadIniData("Setting", "CpuHighPerformance", "1", iniFilePath) == "0")) ? (false) : (true);
             AfterApplyReleaseAction = FileNet.ReadIniData("Setting", "RebootAfterApplyRelease", "0", iniFilePath);
             IsBackupUnattend = ((FileNet.ReadIniData("Setting", "BackupUnattend", "0", iniFilePath) == "0")) ? (false) : (true);
-            IsEfiForDualOs = ((FileNet.ReadIniData("Setting", "CreateEfiForDualOs", "0".ToString(), iniFilePath) == "0")) ? (false) : (true);
+            IsEfiForDualOs = ((FileNet.ReadIniData("Setting", "CreateEfiForDualOs", "0", iniFilePath) == "0")) ? (false) : (true);
             gbExit.Text = String.Format("Reboot <{0}>", AfterApplyReleaseAction);
             sINIIMAGEINFO.iniImageVersion = FileNet.ReadIniData("ImageInfo", "ImageVersion", "Unknown", iniFilePath);
             sINIIMAGEINFO.iniImageArch = FileNet.ReadIniData("ImageInfo", "ImageArch", Utils.OsArch.x86.ToString(), iniFilePath);
@@ -542,8 +541,7 @@ namespace Startnet
             }
 
 
-            string ct = FileNet.ReadIniData("Setting", "CreateMultiPartition", "0", iniFilePath);
-            switch (ct)
+            switch (FileNet.ReadIniData("Setting", "CreateMultiPartition", "0", iniFilePath))
             {
                 case "1":
                     {
