@@ -61,7 +61,7 @@ namespace RentaTo
         /// <returns>true或者false</returns>
         public static bool WriteXmlNode(string xmlFile, string xmlNode, string value, bool IsNamespace = false)
         {
-            bool j = false;
+            bool result = false;
             XmlDocument xmlDoc = new XmlDocument();
             try
             {
@@ -74,13 +74,13 @@ namespace RentaTo
                 {
                     xn.InnerText = value;
                     xmlDoc.Save(xmlFile);
-                    j = true;
-                    return j;
+                    result = true;
+                    return result;
                 }
                 else
-                    return j;
+                    return result;
             }
-            catch { return j; }
+            catch { return result; }
         }
 
 
@@ -134,26 +134,26 @@ namespace RentaTo
                 XmlNodeList mainNdList = mainXmlDoc.SelectNodes("/" + "ns:unattend/ns:settings", man);
 
                 otherXmlDoc.Load(winXmlDocPath);
-                XmlNamespaceManager odrerman = new XmlNamespaceManager(otherXmlDoc.NameTable);
-                odrerman.AddNamespace("ns", "urn:schemas-microsoft-com:unattend");
-                XmlNodeList orderNdList = otherXmlDoc.SelectNodes("/" + "ns:unattend/ns:settings", odrerman);
-                foreach (XmlNode orderNd in orderNdList)
+                XmlNamespaceManager otherMan = new XmlNamespaceManager(otherXmlDoc.NameTable);
+                otherMan.AddNamespace("ns", "urn:schemas-microsoft-com:unattend");
+                XmlNodeList otherNdList = otherXmlDoc.SelectNodes("/" + "ns:unattend/ns:settings", otherMan);
+                foreach (XmlNode otherNd in otherNdList)
                 {
-                    if (orderNd.Attributes["pass"].Value == attributeValue)
+                    if (otherNd.Attributes["pass"].Value == attributeValue)
                     {
                         bool newNode = true;
                         foreach (XmlNode mainNd2 in mainNdList)
                         {
                             if (mainNd2.Attributes["pass"].Value == attributeValue)
                             {
-                                mainNd.ReplaceChild(mainXmlDoc.ImportNode(orderNd, true), mainNd2);
+                                mainNd.ReplaceChild(mainXmlDoc.ImportNode(otherNd, true), mainNd2);
                                 newNode = false;
                                 break;
                             }
                         }
                         if (newNode)
                         {
-                            mainNd.AppendChild(mainXmlDoc.ImportNode(orderNd, true));
+                            mainNd.AppendChild(mainXmlDoc.ImportNode(otherNd, true));
                         }
                     }
                 }
@@ -195,11 +195,11 @@ namespace RentaTo
                         case "oobeSystem":
                             {
                                 string xmlCommentText = string.Empty;
-                                foreach (XmlNode AuditNd in mainNd.ChildNodes)
+                                foreach (XmlNode childNd in mainNd.ChildNodes)
                                 {
-                                    if (AuditNd is XmlComment)
+                                    if (childNd is XmlComment)
                                     {
-                                        xmlCommentText = (AuditNd as XmlComment).InnerText;
+                                        xmlCommentText = childNd.InnerText;
                                         if (!string.IsNullOrEmpty(xmlCommentText) && (!xmlCommentText.Contains("<Mode>Audit</Mode>") && xmlCommentText.Contains("Microsoft-Windows-Shell-Setup")))
                                         {
                                             if (!xmlCommentText.StartsWith("<"))
@@ -221,18 +221,18 @@ namespace RentaTo
                             }
                             break;
                     }
-                    bool InhervitAttributeExist = false;
-                    foreach (var attribute in mainNd.Attributes)
+                    bool passProcessedAttributeExist = false;
+                    foreach (XmlAttribute attribute in mainNd.Attributes)
                     {
-                        if (((XmlAttribute)attribute).Name == "wasPassProcessed")
+                        if (attribute.Name == "wasPassProcessed")
                         {
-                            InhervitAttributeExist = true;
+                            passProcessedAttributeExist = true;
                         }
                     }
 
-                    if (InhervitAttributeExist)
+                    if (passProcessedAttributeExist)
                     {
-                        (((XmlElement)mainNd)).RemoveAttribute("wasPassProcessed");
+                        ((XmlElement)mainNd).RemoveAttribute("wasPassProcessed");
                     }
                 }
                 mainXmlDoc.Save(recXmlDocPath);
