@@ -317,8 +317,8 @@ namespace Startnet
                         }
                     }
                     ShowLogInfo(System.Drawing.Color.Black, 0, LocRM.GetString("applyImage_singleInstance"));
-                    List<string> applySingleds = new List<string> { "/Apply-CustomDataImage", @"/ImagePath:W:\", "/CustomDataImage:" + spp, "/SingleInstance" };
-                    if (!Utils.ExtApp(DISMCOMMAND, applySingleds))
+                    List<string> singleInstanceArgs = new List<string> { "/Apply-CustomDataImage", @"/ImagePath:W:\", "/CustomDataImage:" + spp, "/SingleInstance" };
+                    if (!Utils.ExtApp(DISMCOMMAND, singleInstanceArgs))
                     {
                         ShowLogInfo(errorColor, 0, LocRM.GetString("applyImage_singleInstance_no") + "->\r\n" + Utils.ExeOutputLog);
                         return false;

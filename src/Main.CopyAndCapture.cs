@@ -193,10 +193,10 @@ namespace Startnet
                 var fwFiles = RentaTo.FileNet.MapFiles(savePathDrivers, ".fw", true, null);
                 if (fwFiles.Count > 0)
                 {
-                    string fw_des_infPath = systemDriveLetter + @":\Windows\System32\Drivers\";
+                    string fwPath = systemDriveLetter + @":\Windows\System32\Drivers\";
                     foreach (var itemPath in fwFiles)
                     {
-                        string fw_target_Path = fw_des_infPath + Path.GetFileName(itemPath);
+                        string fw_target_Path = fwPath + Path.GetFileName(itemPath);
                         if (File.Exists(fw_target_Path))
                             File.Delete(fw_target_Path);
                         if (!File.Exists(fw_target_Path))
@@ -228,17 +228,17 @@ namespace Startnet
         /// read storage path relative script then run it
         /// </summary>
         /// <param name="iniFilePath"></param>
-        void RunScriptFileFromIniFile(string iniFilePath, string iniSection, string iniKey, string biosVendor, string peArch, string storageDriver, string applyImageDriver)
+        void RunScriptFileFromIniFile(string iniFilePath, string iniSection, string iniKey, string biosVendor, string peArch, string storageDrive, string applyImageDrive)
         {
             try
             {
-                string runScriptFile = storageDriver + RentaTo.FileNet.ReadIniData(iniSection, iniKey,
+                string runScriptFile = storageDrive + RentaTo.FileNet.ReadIniData(iniSection, iniKey,
                     "NoDefined", iniFilePath);
                 if (File.Exists(runScriptFile))
                 {
                     ShowLogInfo(System.Drawing.Color.Black, 0, LocRM.GetString("applyImage_runUserScript"));
                     ShowLogInfo(System.Drawing.Color.Black, 0, runScriptFile);
-                    Process proc = Process.Start("cmd.exe", string.Format(@"/c {0} {1} {2} {3} {4}", runScriptFile, biosVendor, peArch, storageDriver, applyImageDriver));
+                    Process proc = Process.Start("cmd.exe", string.Format(@"/c {0} {1} {2} {3} {4}", runScriptFile, biosVendor, peArch, storageDrive, applyImageDrive));
                     proc.WaitForExit();
                 }
             }
