@@ -721,7 +721,7 @@ namespace Startnet
 
         private bool UpdateXmlOobeForRecovery(string xmlDocPath)
         {
-            string oobeWinCnt = string.Empty;
+            string oobeXml = string.Empty;
             XmlDocument xdoc = new XmlDocument();
             try
             {
@@ -748,34 +748,34 @@ namespace Startnet
                     {
                         if (childNode is XmlComment)
                         {
-                             oobeWinCnt = childNode.InnerText;
-                            if (!string.IsNullOrEmpty(oobeWinCnt))
+                             oobeXml = childNode.InnerText;
+                            if (!string.IsNullOrEmpty(oobeXml))
                             {
-                                if(!oobeWinCnt.Contains("<Mode>Audit</Mode>") && oobeWinCnt.Contains("Microsoft-Windows-Shell-Setup"))
+                                if(!oobeXml.Contains("<Mode>Audit</Mode>") && oobeXml.Contains("Microsoft-Windows-Shell-Setup"))
                                 {
-                                    if (!oobeWinCnt.StartsWith("<"))
+                                    if (!oobeXml.StartsWith("<"))
                                     {
-                                        oobeWinCnt = "<" + oobeWinCnt;
+                                        oobeXml = "<" + oobeXml;
                                     }
-                                    if (oobeWinCnt.EndsWith(">"))
+                                    if (oobeXml.EndsWith(">"))
                                     {
                                         break;
                                     }
-                                    oobeWinCnt += ">";
+                                    oobeXml += ">";
                                     break;
                                 }
                             }
-                            oobeWinCnt = string.Empty;
+                            oobeXml = string.Empty;
                         }
                     }
 
-                    if(string.IsNullOrEmpty(oobeWinCnt))
+                    if(string.IsNullOrEmpty(oobeXml))
                     {
                         settingsNode.ParentNode.RemoveChild(settingsNode);
                     }
                     else
                     {
-                        settingsNode.InnerXml = oobeWinCnt;
+                        settingsNode.InnerXml = oobeXml;
                     }
                 }
                 xdoc.Save(xmlDocPath);
